@@ -421,8 +421,10 @@ namespace DFiscalCOM
                 _serialPort.Parity = Parity.None;
                 _serialPort.ReadTimeout = 30000;
                 _serialPort.WriteTimeout = 500;
-                // Handlers are added on every successful name lookup. Reopening the same instance
-                // adds them again, and each event then fires once per subscription.
+                // Each handler is removed before it is added, so reopening the same instance keeps
+                // one subscription and each event fires once.
+                _serialPort.DataReceived -= new SerialDataReceivedEventHandler(this.Evento_DataRecibida);
+                _serialPort.ErrorReceived -= new SerialErrorReceivedEventHandler(this.Evento_ErrorPuertoSerial);
                 _serialPort.DataReceived += new SerialDataReceivedEventHandler(this.Evento_DataRecibida);
                 _serialPort.ErrorReceived += new SerialErrorReceivedEventHandler(this.Evento_ErrorPuertoSerial);
                 try

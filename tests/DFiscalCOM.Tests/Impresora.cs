@@ -1,0 +1,50 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using DFiscalCOM;
+using Xunit;
+
+namespace DFiscalCOM.Tests
+{
+    // Starts the printer stand-in on a serial port of its own through socat, as
+    // stubs/impresora.sh does, keeps what it prints on paper, and opens the library on that port.
+    public sealed class Impresora : IDisposable
+    {
+        private static int ultimoPuerto = 80;
+        private readonly Process socat;
+        private readonly StringBuilder papel = new StringBuilder();
+        public readonly string Puerto = "/dev/ttyS" + Interlocked.Increment(ref ultimoPuerto);
+        public readonly DFiscalCOMClass Fiscal = new DFiscalCOMClass();
+
+        public Impresora(bool abrir = true)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImpresoraFiscal.exe");
+            socat = new Process { StartInfo = new ProcessStartInfo("socat", $"PTY,link={Puerto},raw,echo=0 \"EXEC:mono {exe}\"") { UseShellExecute = false, RedirectStandardError = true } };
+            socat.ErrorDataReceived += (s, e) => { lock (papel) { papel.AppendLine(e.Data); } };
+            socat.Start();
+            socat.BeginErrorReadLine();
+            for (int i = 0; i < 100 && !File.Exists(Puerto); i++)
+            {
+                Thread.Sleep(100);
+            }
+            if (abrir)
+            {
+                Assert.Equal(0, Fiscal.AbrirPuerto(Puerto));
+            }
+        }
+
+        public string Papel
+        {
+            get { lock (papel) { return papel.ToString(); } }
+        }
+
+        public void Dispose()
+        {
+            Fiscal.CerrarPuerto();
+            Process.Start("kill", socat.Id.ToString()).WaitForExit();
+            socat.WaitForExit(5000);
+        }
+    }
+}
