@@ -1416,8 +1416,7 @@ namespace DFiscalCOM
             if (ulPrecio > 9999999999)
             {
                 TamPrecioUnitario = 12;
-                // An iTipo outside 0 to 3 leaves cadena empty, and the frame is sent with no
-                // command code.
+                // An iTipo outside 0 to 3 returns 0x101 without sending anything.
                 switch (iTipo)
                 {
                     case 0:
@@ -1432,6 +1431,8 @@ namespace DFiscalCOM
                     case 3:
                         cadena = "`1";
                         break;
+                    default:
+                        return 0x101;
                 }
             }
             else
@@ -1450,6 +1451,8 @@ namespace DFiscalCOM
                     case 3:
                         cadena = "[1";
                         break;
+                    default:
+                        return 0x101;
                 }
             }
 
@@ -1465,12 +1468,11 @@ namespace DFiscalCOM
 
                 while (sDescripcion.Length > 20)
                 {
-                    // Splits a long description into comment lines and keeps the last piece for
-                    // the item line itself. With a width of 40 and 50 characters, i = 40, one
-                    // comment is printed, and 10 characters remain. With 100 characters, i = 80
-                    // and 20 remain. With 25 characters, i = 40 is capped to 25, all of it becomes
-                    // a comment, and the item line gets an empty description.
-                    int i = Math.Max(iAnchoMaximoTiquet, sDescripcion.Length - 20);
+                    // Splits a long description into comment lines no wider than the paper and
+                    // keeps the last 20 characters for the item line itself. With a width of 40
+                    // and 50 characters, i = 30, one comment is printed, and 20 characters remain.
+                    // With 100 characters, comments of 40 and 40 are printed and 20 remain.
+                    int i = Math.Min(iAnchoMaximoTiquet, sDescripcion.Length - 20);
                     if(i > sDescripcion.Length)
                     {
                         i = sDescripcion.Length;
@@ -1526,8 +1528,7 @@ namespace DFiscalCOM
                     case 3:
                         cadena = "`1";
                         break;
-                    // Unlike ItemFactura, an unknown iTipo here returns 0x101 without sending
-                    // anything.
+                    // An unknown iTipo returns 0x101 without sending anything.
                     default:
                         return 0x101;
                 }
@@ -1562,7 +1563,7 @@ namespace DFiscalCOM
                 }
                 while (sDescripcion.Length > 20)
                 {
-                    int i = Math.Max(iAnchoMaximoTiquet, sDescripcion.Length - 20);
+                    int i = Math.Min(iAnchoMaximoTiquet, sDescripcion.Length - 20);
                     if (i > sDescripcion.Length)
                     {
                         i = sDescripcion.Length;
@@ -1692,8 +1693,8 @@ namespace DFiscalCOM
 
             PurgeMessage();
             AddMessageField(db, _cc_NUL);
-            // The description field is sent as 20 spaces. sDescripcion does not reach the frame.
-            AddMessageField("   ", 20, _cc_NUL);
+            // The caller's description goes in the 20-character field.
+            AddMessageField(sDescripcion, 20, _cc_NUL);
 
             AddNumerField(ulSubtotalNetoExento, tam);
             AddNumerField(ulSubtotalNetoImpuesto1, tam);
