@@ -35,6 +35,16 @@ namespace DFiscalCOM.Tests
             }
         }
 
+        // Prints and closes an invoice (tipo 1) or a credit note (tipo 2) with one item at the
+        // general rate, paid in full.
+        public void Documento(uint tipo, ulong precio)
+        {
+            Assert.Equal(0, tipo == 1 ? Fiscal.AbrirCF(1) : Fiscal.AbrirCF(2, "Cliente", "V-12345678", "01122026", "00000001", "ZPA0000001"));
+            Assert.Equal(0, tipo == 1 ? Fiscal.ItemFactura(0, "Pan", precio, 1) : Fiscal.ItemNotaCredito(0, "Pan", precio, 1));
+            Assert.Equal(0, Fiscal.PagoCF(1, "Efectivo", precio * 116 / 100));
+            Assert.Equal(0, Fiscal.CerrarCF());
+        }
+
         public string Papel
         {
             get { lock (papel) { return papel.ToString(); } }
