@@ -13,6 +13,7 @@ namespace DFiscalCOM.Tests
     public sealed class Impresora : IDisposable
     {
         private static int ultimoPuerto = 80;
+        private static readonly object procesos = new object();
         private readonly Process socat;
         private readonly StringBuilder papel = new StringBuilder();
         public readonly string Puerto = "/dev/ttyS" + Interlocked.Increment(ref ultimoPuerto);
@@ -23,8 +24,12 @@ namespace DFiscalCOM.Tests
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImpresoraFiscal.exe");
             socat = new Process { StartInfo = new ProcessStartInfo("socat", $"PTY,link={Puerto},raw,echo=0 \"EXEC:mono {exe}\"") { UseShellExecute = false, RedirectStandardError = true } };
             socat.ErrorDataReceived += (s, e) => { lock (papel) { papel.AppendLine(e.Data); } };
-            socat.Start();
-            socat.BeginErrorReadLine();
+            // Mono can crash when several threads start processes at once.
+            lock (procesos)
+            {
+                socat.Start();
+                socat.BeginErrorReadLine();
+            }
             for (int i = 0; i < 100 && !File.Exists(Puerto); i++)
             {
                 Thread.Sleep(100);
@@ -53,7 +58,10 @@ namespace DFiscalCOM.Tests
         public void Dispose()
         {
             Fiscal.CerrarPuerto();
-            Process.Start("kill", socat.Id.ToString()).WaitForExit();
+            lock (procesos)
+            {
+                Process.Start("kill", socat.Id.ToString()).WaitForExit();
+            }
             socat.WaitForExit(5000);
         }
     }
