@@ -147,13 +147,17 @@ namespace ImpresoraFiscal
                 case 'g':
                     return Serial + Rif.PadRight(16) + "0001" + "500" + (500 - documentos.Count);
                 case '(':
-                    return resto.Length == 2 && Linea(resto) != null ? (lineas.TryGetValue(Linea(resto), out string linea) ? linea : "") : null;
-                case 'F':
-                    if (resto.Length < 2 || Linea(resto.Substring(0, 2)) == null)
+                    if (resto.Length != 2 || !Linea(resto))
                     {
                         return null;
                     }
-                    lineas[Linea(resto.Substring(0, 2))] = resto.Substring(2);
+                    return lineas.TryGetValue(resto, out string linea) ? linea : "";
+                case 'F':
+                    if (resto.Length < 2 || !Linea(resto))
+                    {
+                        return null;
+                    }
+                    lineas[resto.Substring(0, 2)] = resto.Substring(2);
                     return "";
                 case (char)0x93:
                     if (resto.Length < 9 || !resto.All(char.IsDigit))
@@ -255,10 +259,10 @@ namespace ImpresoraFiscal
             return fechaHora ?? DateTime.Now.ToString("ddMMyyyyHHmm", CultureInfo.InvariantCulture);
         }
 
-        // Número de línea (1 a 8) y '1' encabezado / '0' cola; null si no la tiene.
-        static string Linea(string campo)
+        // El campo empieza con el número de línea (1 a 8) y '1' encabezado / '0' cola.
+        static bool Linea(string campo)
         {
-            return campo[0] >= '1' && campo[0] <= '0' + Lineas && (campo[1] == '0' || campo[1] == '1') ? campo : null;
+            return campo[0] >= '1' && campo[0] <= '0' + Lineas && (campo[1] == '0' || campo[1] == '1');
         }
 
         static void ImprimirLineas(char tipo)
@@ -345,7 +349,7 @@ namespace ImpresoraFiscal
             doc.Bases[tasa] += signo * monto;
             if (modificador)
             {
-                doc.Descuentos[tasa] -= Math.Min(signo, 0) * monto;
+                doc.Descuentos[tasa] += signo < 0 ? monto : 0;
                 Imprimir(Renglon((signo < 0 ? "DESCUENTO " : "RECARGO ") + MarcasTasa[tasa], signo * monto));
             }
             else
