@@ -34,10 +34,12 @@ namespace DFiscalCOM.Tests
             {
                 Thread.Sleep(100);
             }
-            if (abrir)
+            int respuesta = abrir ? Fiscal.AbrirPuerto(Puerto) : 0;
+            if (respuesta != 0)
             {
-                Assert.Equal(0, Fiscal.AbrirPuerto(Puerto));
+                Dispose();
             }
+            Assert.Equal(0, respuesta);
         }
 
         // Prints and closes an invoice (tipo 1) or a credit note (tipo 2) with one item at the
