@@ -495,7 +495,11 @@ namespace DFiscalCOM
 
             if (respuesta == 6)
             {
-                // Assumes at least 8 payload characters. A shorter reply throws from Substring.
+                // A reply shorter than 8 payload characters is reported as 11.
+                if (_paqueteEntrada.Length < 8)
+                {
+                    return 11;
+                }
                 RetornoObtenerEstado.sBitsStatus = _paqueteEntrada.Substring(0, 6);
                 // The state is one ASCII digit. Subtracting 48 turns '3' into 3.
                 RetornoObtenerEstado.iEstado = Convert.ToInt32(_paqueteEntrada[6]) - 48;
@@ -2193,8 +2197,11 @@ namespace DFiscalCOM
             {
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
-            // Returns success once the wait loop ends, whatever the reply state was.
-            return SUCCESS;
+            if (respuesta == 6)
+            {
+                return SUCCESS;
+            }
+            return respuesta;
         }
 
         public int ReporteMF(uint uiTipo, string sFechaInicial, string sFechaFinal)
@@ -2225,7 +2232,11 @@ namespace DFiscalCOM
             {
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
-            return SUCCESS;
+            if (respuesta == 6)
+            {
+                return SUCCESS;
+            }
+            return respuesta;
 
         }
 
@@ -2339,8 +2350,11 @@ namespace DFiscalCOM
             {
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
-            // Returns success after the wait loop regardless of the reply state.
-            return SUCCESS;
+            if (respuesta == 6)
+            {
+                return SUCCESS;
+            }
+            return respuesta;
         }
 
         public int ObtenerInformacionDT()
@@ -2823,9 +2837,10 @@ namespace DFiscalCOM
                 }
                 else
                 {
-                    // An event was counted but no bytes were waiting. This is reported as no reply
-                    // (8) instead of waiting again.
-                    return 8;
+                    // An event was counted but its bytes were already read with an earlier
+                    // chunk, or have not arrived yet: the counters are matched and the loop waits
+                    // again.
+                    paquetesLeidos = paquetesRecibidos;
                 }
             }
 

@@ -19,10 +19,13 @@ namespace DFiscalCOM.Tests
         public readonly string Puerto = "/dev/ttyS" + Interlocked.Increment(ref ultimoPuerto);
         public readonly DFiscalCOMClass Fiscal = new DFiscalCOMClass();
 
-        public Impresora(bool abrir = true)
+        // A guion (a shell script) answers on the port in place of the stand-in.
+        public Impresora(bool abrir = true, string guion = null)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImpresoraFiscal.exe");
-            socat = new Process { StartInfo = new ProcessStartInfo("socat", $"PTY,link={Puerto},raw,echo=0 \"EXEC:mono {exe}\"") { UseShellExecute = false, RedirectStandardError = true } };
+            string otroExtremo = guion == null ? $"EXEC:mono {exe}" : "SYSTEM:eval \\\"$GUION\\\"";
+            socat = new Process { StartInfo = new ProcessStartInfo("socat", $"PTY,link={Puerto},raw,echo=0 \"{otroExtremo}\"") { UseShellExecute = false, RedirectStandardError = true } };
+            socat.StartInfo.EnvironmentVariables["GUION"] = guion;
             socat.ErrorDataReceived += (s, e) => { lock (papel) { papel.AppendLine(e.Data); } };
             // Mono can crash when several threads start processes at once.
             lock (procesos)

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.IO.Ports;
 using System.Reflection;
+using System.Threading;
 using DFiscalCOM;
 using Xunit;
 
@@ -53,6 +54,22 @@ namespace DFiscalCOM.Tests
                 Assert.Equal(0, fiscal.ObtenerEstado());
                 Assert.Equal(0, fiscal.RetornoObtenerEstado.iEstado);
                 Assert.Equal("000000", fiscal.RetornoObtenerEstado.sBitsStatus);
+            }
+        }
+
+        [Fact]
+        public void EstadoConRespuestaTardiaOCorta()
+        {
+            // The first status goes unanswered for a second, the second is acknowledged with no payload.
+            using (var impresora = new Impresora(guion: "head -c 3 >/dev/null; sleep 1; printf '\\002%s\\003\\006' 00000000; head -c 3 >/dev/null; printf '\\002\\003\\006'; cat >/dev/null"))
+            {
+                var fiscal = impresora.Fiscal;
+                // The port's thread counts two chunks before the reply's bytes are there (Mono raises no such events).
+                var evento = typeof(DFiscalCOMClass).GetMethod("Evento_DataRecibida", BindingFlags.NonPublic | BindingFlags.Instance);
+                new Thread(() => { Thread.Sleep(300); evento.Invoke(fiscal, new object[2]); evento.Invoke(fiscal, new object[2]); }).Start();
+                Assert.Equal(0, fiscal.ObtenerEstado());
+                Assert.Equal("000000", fiscal.RetornoObtenerEstado.sBitsStatus);
+                Assert.Equal(11, fiscal.ObtenerEstado());
             }
         }
 
