@@ -493,7 +493,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 // A reply shorter than 8 payload characters is reported as 11.
                 if (_paqueteEntrada.Length < 8)
@@ -535,7 +535,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_listaEntrada != null && _listaEntrada.Length > 9)
                 {
@@ -581,7 +581,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, '*');
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_listaEntrada != null && _listaEntrada.Length > 3)
                 {
@@ -636,7 +636,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, '*');
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 // Requires exactly four fields. A reply with extra fields is treated as malformed
                 // and returns 11.
@@ -676,7 +676,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_listaEntrada != null && _listaEntrada.Length > 3)
                 {
@@ -773,7 +773,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_listaEntrada != null && _listaEntrada.Length > 5)
                 {
@@ -813,7 +813,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_paqueteEntrada != null && _paqueteEntrada.Length > 34)
                 {
@@ -857,7 +857,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, '*');
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_listaEntrada != null && _listaEntrada.Length >= 32)
                 {
@@ -940,7 +940,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 // The reply must be exactly 12 characters: 8 for the date and 4 for the time.
                 if (_paqueteEntrada != null && _paqueteEntrada.Length == 12)
@@ -980,7 +980,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -1006,7 +1006,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_paqueteEntrada != null)
                 {
@@ -1061,7 +1061,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -1088,7 +1088,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_paqueteEntrada != null)
                 {
@@ -1138,7 +1138,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -1165,7 +1165,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -1190,7 +1190,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_paqueteEntrada != null)
                 {
@@ -1226,7 +1226,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -1252,7 +1252,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -1276,7 +1276,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_paqueteEntrada != null)
                 {
@@ -1311,7 +1311,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 // An empty reply is treated as malformed. A non-numeric reply gives a width of 0.
                 if (_paqueteEntrada != null && _paqueteEntrada.Length > 0)
@@ -1376,7 +1376,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, '*');
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_paqueteEntrada != null)
                 {
@@ -1499,9 +1499,9 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
-                return 0;
+                return SUCCESS;
             }
             return respuesta;
         }
@@ -1591,9 +1591,9 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
-                return 0;
+                return SUCCESS;
             }
             return respuesta;
         }
@@ -1626,7 +1626,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_listaEntrada != null)
                 {
@@ -1649,7 +1649,7 @@ namespace DFiscalCOM
                         {
                             UInt64.TryParse(_listaEntrada[10], out RetornoSubtotalCF.ulIGTF);
                         }
-                        return 0;
+                        return SUCCESS;
                     }
                     else
                     {
@@ -1712,7 +1712,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 // The printed line shows whole percent only. For example, 1550 prints as "15%".
                 LineaComentarioCF(Convert.ToString(uiPorcentaje / 100) + "%");
@@ -1828,9 +1828,9 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
-                return 0;
+                return SUCCESS;
             }
             return respuesta;
         }
@@ -1857,7 +1857,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(1, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -1881,7 +1881,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -1906,7 +1906,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -2021,7 +2021,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(74, '*');
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_listaEntrada != null)
                 {
@@ -2035,7 +2035,7 @@ namespace DFiscalCOM
                         UInt64.TryParse(_listaEntrada[5], out RetornoInformacionComprobanteFiscal.ulSubtotalNetoImpuesto3);
                         UInt16.TryParse(_listaEntrada[6], out RetornoInformacionComprobanteFiscal.usEstado);
                         UInt64.TryParse(_listaEntrada[7], out RetornoInformacionComprobanteFiscal.ulSubtotalNetoPercibido);
-                        return 0;
+                        return SUCCESS;
                     }
                     else
                     {
@@ -2067,9 +2067,9 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
-                return 0;
+                return SUCCESS;
             }
             return respuesta;
         }
@@ -2106,9 +2106,9 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
-                return 0;
+                return SUCCESS;
             }
             return respuesta;
         }
@@ -2134,7 +2134,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_paqueteEntrada != null)
                 {
@@ -2169,7 +2169,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -2197,7 +2197,7 @@ namespace DFiscalCOM
             {
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -2232,7 +2232,7 @@ namespace DFiscalCOM
             {
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -2268,7 +2268,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, '*');
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_listaEntrada != null && _listaEntrada.Length >= 22)
                 {
@@ -2350,7 +2350,7 @@ namespace DFiscalCOM
             {
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 return SUCCESS;
             }
@@ -2376,7 +2376,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_listaEntrada != null && _listaEntrada.Length >= 5)
                 {
@@ -2441,7 +2441,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)
+            if (respuesta == _cc_ACK)
             {
                 if (_listaEntrada != null && _listaEntrada.Length >= 3)
                 {
@@ -2482,13 +2482,13 @@ namespace DFiscalCOM
 
             // A rejection here is a valid answer meaning not connected, so it is returned as
             // success with boConectado false.
-            if (respuesta == 6)   //ok
+            if (respuesta == _cc_ACK)   //ok
             {
                 RetornoObtenerEstadoConexionDT.boConectado = true;
                 return SUCCESS;
             }
 
-            if (respuesta == 21)  //no, error
+            if (respuesta == _cc_NAK)  //no, error
             {
                 RetornoObtenerEstadoConexionDT.boConectado = false;
                 return SUCCESS;
@@ -2519,7 +2519,7 @@ namespace DFiscalCOM
                 respuesta = GetCommunicationState(0, (char)_cc_FS);
             } while (respuesta == 7);
 
-            if (respuesta == 6)   //ok
+            if (respuesta == _cc_ACK)   //ok
             {
                 return SUCCESS;
             }
@@ -2691,7 +2691,7 @@ namespace DFiscalCOM
             CambiarMillisEspera = TiempoEspera;//Tiempo regresar a tiempo stantar de configuracion del puerto
             // A short pause after writing, before the caller starts waiting for the reply.
             Thread.Sleep(10);
-            return 0;
+            return SUCCESS;
         }
 
         private string bytesToString(byte[] bytes)
