@@ -20,8 +20,8 @@ namespace DFiscalCOM
         private int CommunicationState = -1;
 
         private const int TiempoEspera = 5000;
-        private int CambiarMillisEspera = 5000;
-        private int millisEspera = 5000;
+        private int CambiarMillisEspera = TiempoEspera;
+        private int millisEspera = TiempoEspera;
         private int bytes_espera;
 
         private string[] _listaEntrada;
@@ -416,7 +416,7 @@ namespace DFiscalCOM
             else
             {
                 _serialPort.PortName = portName;
-                _serialPort.BaudRate = 9600;
+                _serialPort.BaudRate = BaudRate;
                 _serialPort.DataBits = 8;
                 _serialPort.Parity = Parity.None;
                 _serialPort.ReadTimeout = 30000;
