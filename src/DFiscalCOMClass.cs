@@ -431,12 +431,12 @@ namespace DFiscalCOM
                 {
                     _serialPort.Open();
                 }
-                catch (System.InvalidOperationException ExceptionInvalidOperationException)
+                catch (InvalidOperationException ExceptionInvalidOperationException)
                 {
                     Logger($"AbrirPuerto [Error] InvalidOperationException:{ExceptionInvalidOperationException.Message}");
                     return 2; // Pto fiscal abierto por alguna aplicacion
                 }
-                catch (System.ArgumentOutOfRangeException ExceptionArgumentOutOfRangeException)
+                catch (ArgumentOutOfRangeException ExceptionArgumentOutOfRangeException)
                 {
 
                     Logger($"AbrirPuerto [Error] ArgumentOutOfRangeException:{ExceptionArgumentOutOfRangeException.Message}");
@@ -1764,7 +1764,7 @@ namespace DFiscalCOM
             int iEspacio = 12;
             // A payment is only sent when the device state digit is 1 to 4. Any other state
             // returns 0x101 without sending.
-            if ((this.RetornoObtenerEstado.iEstado > 0) && (this.RetornoObtenerEstado.iEstado <= 4))
+            if ((RetornoObtenerEstado.iEstado > 0) && (RetornoObtenerEstado.iEstado <= 4))
             {
                 // Amounts above 10 digits use the 'a' codes with a 14-digit field. Smaller amounts
                 // use the 'P' codes with a 12-digit field.
@@ -1946,11 +1946,11 @@ namespace DFiscalCOM
                 sTexto += Convert.ToChar(usTipoCodigoBarra);
                 if (m_ImprCaracteres)
                 {
-                    sTexto += '\x0031';
+                    sTexto += '1';
                 }
                 else
                 {
-                    sTexto += '\x0030';
+                    sTexto += '0';
                 }
 
                 if (bAncho >= 1 && bAncho <= 6)
@@ -2004,7 +2004,7 @@ namespace DFiscalCOM
 
         public int InformacionComprobanteFiscal()
         {
-            var respuesta = AbrirPuerto();
+            int respuesta = AbrirPuerto();
             if (respuesta > 0)
             {
                 return respuesta;
@@ -2344,7 +2344,7 @@ namespace DFiscalCOM
             // Type and mode are sent as bare digits, then the document number as 8 digits.
             AddNumerField(usTipo);
             AddNumerField(usModo);
-            AddNumerField(Convert.ToUInt64(uiNumDoc), 8);
+            AddNumerField(uiNumDoc, 8);
             SendSerialMessage();
             do
             {
@@ -2895,7 +2895,7 @@ namespace DFiscalCOM
             // Any failure to write the log is ignored, so logging never affects a printer command.
             try
             {
-                System.IO.StreamWriter file = new System.IO.StreamWriter(logPath, true);
+                StreamWriter file = new StreamWriter(logPath, true);
                 file.WriteLine(DateTime.Now.ToString() + ": " + lines);
 
                 file.Close();
