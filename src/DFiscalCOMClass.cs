@@ -1689,14 +1689,14 @@ namespace DFiscalCOM
             const int tam = 12;
 
             // Only usTipo 1 selects the surcharge code. Every other value sends the discount code.
-            byte db = 92; //\
+            byte bComando = 92; //\
             if (usTipo == 1)
             {
-                db = 126; //~
+                bComando = 126; //~
             }
 
             PurgeMessage();
-            AddMessageField(db, _cc_NUL);
+            AddMessageField(bComando, _cc_NUL);
             // The caller's description goes in the 20-character field.
             AddMessageField(sDescripcion, 20, _cc_NUL);
 
